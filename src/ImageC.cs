@@ -227,8 +227,8 @@ namespace CoreComponents.Data
         }
 
 		/// <summary>
-		/// Returns an empty list on error, but rows added before a failure stay in the list, so a
-		/// partial result can come back.
+		/// Returns an empty list on error; rows added before a failure are dropped, so no partial
+		/// result comes back.
 		/// </summary>
 		public static List<ImageC> GetAll()
         {
@@ -260,7 +260,7 @@ namespace CoreComponents.Data
 			}
             catch (Exception e)
             {
-                classC = new ImageC();
+                classlist = new List<ImageC>();
             }
             finally
 			{

@@ -199,8 +199,8 @@ namespace CoreComponents.Data
         }
 
 		/// <summary>
-		/// Rows read before an error remain in the returned list, so a failure can produce a
-		/// partial list rather than an empty one.
+		/// Rows read before an error are dropped, so a failure gives an empty list rather than a
+		/// partial one.
 		/// </summary>
 		public static List<MenuC> GetAll()
         {
@@ -228,7 +228,7 @@ namespace CoreComponents.Data
 			}
             catch (Exception e)
             {
-                classC = new MenuC();
+                classlist = new List<MenuC>();
             }
             finally
 			{

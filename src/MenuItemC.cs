@@ -202,8 +202,8 @@ namespace CoreComponents.Data
                 connection.Open();
                 //Get returned Reader
                 SqlDataReader reader = command.ExecuteReader();
-                // If a row fails to convert, the rows already added are still returned, so a short
-                // list can hide an error.
+                // If a row fails to convert, the catch drops the rows already added, so an error
+                // never comes back as a short list.
                 while (reader.Read())
                 {
                     Model = new MenuItemC();
@@ -219,7 +219,7 @@ namespace CoreComponents.Data
             }
             catch (Exception error)
             {
-                Model = new MenuItemC();
+                ReturnModel = new List<MenuItemC>();
             }
             finally
             {
@@ -277,7 +277,7 @@ namespace CoreComponents.Data
             }
             catch (Exception error)
             {
-                Model = new MenuItemC();
+                ReturnModel = new List<MenuItemC>();
             }
             finally
             {
@@ -321,7 +321,7 @@ namespace CoreComponents.Data
             }
             catch (Exception error)
             {
-                Model = new MenuItemC();
+                ReturnModel = new List<MenuItemC>();
             }
             finally
             {

@@ -182,7 +182,7 @@ namespace CoreComponents.Data
             }
             catch (Exception error)
             {
-                Model = new PageACLC();
+                ReturnModel = new List<PageACLC>();
             }
             finally
             {

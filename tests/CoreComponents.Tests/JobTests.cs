@@ -111,6 +111,20 @@ namespace CoreComponents.Tests
             Assert.Equal(0, ImageC.Read(Image.ID).ID);
         }
 
+        // The library cannot store NULL itself (SqlClient sends a C# null as "not supplied"), and
+        // callers delete the row again, since Read and GetAll fail on a NULL.
+        PageACLC InsertNullRule(string Url)
+        {
+            using (SqlConnection Connection = new SqlConnection(StandIn.ConnectionString))
+            {
+                Connection.Open();
+                SqlCommand Command = new SqlCommand("INSERT INTO [core].[PageACL] ([Url],[UsrAllow],[UsrDeny]) OUTPUT Inserted.PageACL_id VALUES(@Url,@Null,@Null)", Connection);
+                Command.Parameters.AddWithValue("@Url", Url);
+                Command.Parameters.AddWithValue("@Null", DBNull.Value);
+                return new PageACLC { ID = (long)Command.ExecuteScalar() };
+            }
+        }
+
         [Fact]
         public void KeepsPageAccessRules()
         {
@@ -121,6 +135,16 @@ namespace CoreComponents.Tests
             PageACLC Read = PageACLC.Read(Rule.ID);
             Assert.Equal((Rule.Url, "bob", "eve"), (Read.Url, Read.UsrAllow, Read.UsrDeny));
             Assert.Contains(PageACLC.GetAll(), r => r.ID == Rule.ID);
+            // A failed read gives the empty failure list, never the rows read before the failure.
+            PageACLC NullRule = InsertNullRule(Fresh("/nulls"));
+            try
+            {
+                Assert.Empty(PageACLC.GetAll());
+            }
+            finally
+            {
+                NullRule.Delete();
+            }
 
             Rule.UsrAllow = "admins";
             Assert.Equal(1, Rule.Update());
@@ -139,18 +163,8 @@ namespace CoreComponents.Tests
             string Private = Fresh("/private");
             new PageACLC { Url = Private, UsrAllow = "bob" }.Create();
             new PageACLC { Url = Private, UsrDeny = "bob" }.Create();
-            // The library cannot store NULL itself (SqlClient sends a C# null as "not supplied"),
-            // and the row goes again at the end, since Read and GetAll stop at a NULL.
             string Nulls = Fresh("/nulls");
-            PageACLC NullRule = new PageACLC();
-            using (SqlConnection Connection = new SqlConnection(StandIn.ConnectionString))
-            {
-                Connection.Open();
-                SqlCommand Command = new SqlCommand("INSERT INTO [core].[PageACL] ([Url],[UsrAllow],[UsrDeny]) OUTPUT Inserted.PageACL_id VALUES(@Url,@Null,@Null)", Connection);
-                Command.Parameters.AddWithValue("@Url", Nulls);
-                Command.Parameters.AddWithValue("@Null", DBNull.Value);
-                NullRule.ID = (long)Command.ExecuteScalar();
-            }
+            PageACLC NullRule = InsertNullRule(Nulls);
 
             try
             {
