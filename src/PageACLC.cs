@@ -201,10 +201,9 @@ namespace CoreComponents.Data
         public static Boolean hasAccess(string url,IPrincipal User)
         {
             Boolean ReturnValue = false;
-            // This starts true and means "no allow rule seen". It is cleared by the first
-            // non-empty UsrAllow.
-            Boolean HasAccessRules = true;
-            Boolean HasDenyRules = false;
+            // Cleared by the first non-empty UsrAllow.
+            Boolean NoAllowRules = true;
+            Boolean IsDenied = false;
             SqlDataReader reader;
             string ConnString = DB.GetConnectionString("DefaultConnection");
             SqlConnection connection = new SqlConnection(ConnString);
@@ -246,7 +245,7 @@ namespace CoreComponents.Data
                         //AccessAllowed
                         if (sUsrAllow != null && sUsrAllow != "")
                         {
-                            HasAccessRules = false;
+                            NoAllowRules = false;
                             // A rule entry holds a single user name or role name, compared whole.
                             // Name comparison is case-sensitive, while IsInRole follows the
                             // principal's own rules.
@@ -266,25 +265,25 @@ namespace CoreComponents.Data
                         {
                             if (User.Identity.Name == sUsrDeny)
                             {
-                                HasDenyRules = true; //logged in User is denied
+                                IsDenied = true; //logged in User is denied
                                 // Stopping at the first deny is enough because the deny result
                                 // overrides everything below.
                                 break;
                             }
                             if (User.IsInRole(sUsrDeny))
                             {
-                                HasDenyRules = true; //logged in User is denied
+                                IsDenied = true; //logged in User is denied
                                 break;
                             }
                         }
                     }
                 }
-                if (HasAccessRules)
+                if (NoAllowRules)
                 {
                     ReturnValue = true;
                 }
                 // The deny check comes after the open-access check so that a deny always wins.
-                if (HasDenyRules)
+                if (IsDenied)
                 {
                     ReturnValue = false;
                 }
