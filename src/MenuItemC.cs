@@ -57,7 +57,7 @@ namespace CoreComponents.Data
                 {
                     // GetInt64 requires MenuItem_id to be a bigint column. Any other type throws,
                     // and the method then returns 0.
-                    ReturnMenuItemId = (long)sqlReader.GetInt64(0);
+                    ReturnMenuItemId = sqlReader.GetInt64(0);
                 }
             }
             catch (Exception error)

@@ -43,7 +43,7 @@ namespace CoreComponents.Data
                 SqlDataReader sqlReader = command.ExecuteReader();
                 if (sqlReader.Read()) //if a row is available  
                 {
-                    ReturnPageACLId = (long)sqlReader.GetInt64(0);
+                    ReturnPageACLId = sqlReader.GetInt64(0);
                 }
             }
             catch (Exception error)
